@@ -154,7 +154,6 @@ namespace CK_ModbusRtu
         //*************************射频卡程序
         public bool RFID_ReadData(UInt16 addr, UInt16 regNum, out string value)
         {
-            ushort RegAddr = addr;
             bool ret = false;
             value = "";
             try
@@ -162,8 +161,8 @@ namespace CK_ModbusRtu
                 byte[] Msg = new byte[8];
                 Msg[0] = 0x02;
                 Msg[1] = 0x03;
-                Msg[2] = (byte)((RegAddr >> 8) & 0xff);
-                Msg[3] = (byte)(RegAddr & 0xff);
+                Msg[2] = (byte)((addr >> 8) & 0xff);
+                Msg[3] = (byte)(addr & 0xff);
                 Msg[4] = (byte)((regNum >> 8) & 0xff);
                 Msg[5] = (byte)(regNum & 0xff);
                 ushort crc16 = JALBENIACrc.crc16(Msg, 6);
@@ -209,7 +208,6 @@ namespace CK_ModbusRtu
 
         public bool RFID_WriteData(UInt16 addr, UInt16 regNum, out string hexst)
         {
-            ushort RegAddr = (UInt16)addr;
             bool ret = false;
             hexst = "";
             String nHexst = "";
@@ -223,8 +221,8 @@ namespace CK_ModbusRtu
                 //查询数据写入数量：regNum
                 Msg[0] = 0x02;
                 Msg[1] = 0x10;
-                Msg[2] = (byte)((RegAddr >> 8) & 0xff);
-                Msg[3] = (byte)(RegAddr & 0xff);
+                Msg[2] = (byte)((addr >> 8) & 0xff);
+                Msg[3] = (byte)(addr & 0xff);
                 Msg[4] = (byte)((regNum >> 8) & 0xff);
                 Msg[5] = (byte)(regNum & 0xff);
                 Msg[6] = (byte)(regNum * 2);
@@ -619,7 +617,6 @@ namespace CK_ModbusRtu
         }
         public bool ModbusRtu_ReadData(UInt16 device, UInt16 addr, UInt16 regNum, ref byte[] value)
         {
-            ushort RegAddr = addr;
             bool ret = false;
             // A null value is replaced with a buffer of two bytes per register; a caller-supplied
             // buffer must hold at least that many bytes.
@@ -633,8 +630,8 @@ namespace CK_ModbusRtu
                 // Only the low byte of device is sent as the station address.
                 Msg[0] = (byte)(device & 0xff);
                 Msg[1] = 0x03;
-                Msg[2] = (byte)((RegAddr >> 8) & 0xff);
-                Msg[3] = (byte)(RegAddr & 0xff);
+                Msg[2] = (byte)((addr >> 8) & 0xff);
+                Msg[3] = (byte)(addr & 0xff);
                 Msg[4] = (byte)((regNum >> 8) & 0xff);
                 Msg[5] = (byte)(regNum & 0xff);
                 ushort crc16 = JALBENIACrc.crc16(Msg, 6);
@@ -678,7 +675,6 @@ namespace CK_ModbusRtu
         }
         public bool ModbusRtu_WriteData(UInt16 device, UInt16 addr, UInt16 regNum, Byte[] writeData)
         {
-            ushort RegAddr = addr;
             bool ret = false;
             try
             {
@@ -687,8 +683,8 @@ namespace CK_ModbusRtu
                 //查询数据写入数量：regNum
                 Msg[0] = (byte)(device & 0xff);
                 Msg[1] = 0x10;
-                Msg[2] = (byte)((RegAddr >> 8) & 0xff);
-                Msg[3] = (byte)(RegAddr & 0xff);
+                Msg[2] = (byte)((addr >> 8) & 0xff);
+                Msg[3] = (byte)(addr & 0xff);
                 Msg[4] = (byte)((regNum >> 8) & 0xff);
                 Msg[5] = (byte)(regNum & 0xff);
                 Msg[6] = (byte)(regNum * 2);
