@@ -77,11 +77,9 @@ namespace CK_ModbusRtu
                         // value stays empty but the method still returns true.
                         if (recLen == _Rec[2])
                         {
-                            byte[] recData = new byte[recLen];
-                            for (int i = 0; i < recData.Length; i++)
+                            for (int i = 0; i < recLen; i++)
                             {
-                                recData[i] = _Rec[i + 3];
-                                value += recData[i].ToString("X2");
+                                value += _Rec[i + 3].ToString("X2");
                             }
                         }
                     }
@@ -131,11 +129,9 @@ namespace CK_ModbusRtu
                     {
                         if (recLen == _Rec[2])
                         {
-                            byte[] recData = new byte[recLen];
-                            for (int i = 0; i < recData.Length; i++)
+                            for (int i = 0; i < recLen; i++)
                             {
-                                recData[i] = _Rec[i + 3];
-                                value += recData[i].ToString("X2");
+                                value += _Rec[i + 3].ToString("X2");
                             }
                         }
                     }
@@ -185,11 +181,9 @@ namespace CK_ModbusRtu
                         // here and the value stays empty.
                         if (recLen == _Rec[2])
                         {
-                            byte[] recData = new byte[recLen];
-                            for (int i = 0; i < recData.Length; i++)
+                            for (int i = 0; i < recLen; i++)
                             {
-                                recData[i] = _Rec[i + 3];
-                                value += recData[i].ToString("X2");
+                                value += _Rec[i + 3].ToString("X2");
                             }
                         }
                     }
@@ -653,8 +647,7 @@ namespace CK_ModbusRtu
                         // keeps its earlier contents while the method returns true.
                         if (recLen == _Rec[2])
                         {
-                            byte[] recData = new byte[recLen];
-                            for (int i = 0; i < recData.Length; i++)
+                            for (int i = 0; i < recLen; i++)
                             {
                                 value[i] = _Rec[i + 3];
                             
