@@ -542,7 +542,7 @@ namespace CK_ModbusRtu
             }
             catch
             {
-                ret = false; const string message = "Read Com Exception."; throw new Exception(message);
+                throw new Exception("Read Com Exception.");
             }
             stopwatch.Stop();
             return ret;
@@ -566,7 +566,7 @@ namespace CK_ModbusRtu
             }
             catch
             {
-                const string message = "Write Com Exception."; throw new Exception(message);
+                throw new Exception("Write Com Exception.");
             }
             return ret;
         }
@@ -594,7 +594,7 @@ namespace CK_ModbusRtu
             }
             catch
             {
-                const string message = "com read fault."; throw new Exception(message);
+                throw new Exception("com read fault.");
             }
         }
 
@@ -606,7 +606,7 @@ namespace CK_ModbusRtu
             }
             catch
             {
-                const string message = "com write fault."; throw new Exception(message);
+                throw new Exception("com write fault.");
             }
         }
         public bool ModbusRtu_ReadData(UInt16 device, UInt16 addr, UInt16 regNum, ref byte[] value)
