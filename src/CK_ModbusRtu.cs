@@ -379,7 +379,7 @@ namespace CK_ModbusRtu
                 throw;
             }
 
-            return (Hexstr);
+            return Hexstr;
         }
         /// <summary>
         /// 射频标签随机数获取
@@ -397,7 +397,7 @@ namespace CK_ModbusRtu
             {
                 for (i = 0; i < n1; i++)
                 {
-                    nHexstr += System.Guid.NewGuid().ToString().Replace("-", "").Substring(0, (8));
+                    nHexstr += System.Guid.NewGuid().ToString().Replace("-", "").Substring(0, 8);
 
                 }
 
@@ -405,14 +405,14 @@ namespace CK_ModbusRtu
                 // string.
                 if (n2 != 0)
                 {
-                    nHexstr += System.Guid.NewGuid().ToString().Replace("-", "").Substring(0, (n2));
+                    nHexstr += System.Guid.NewGuid().ToString().Replace("-", "").Substring(0, n2);
                 }
             }
             catch
             {
                 throw;
             }
-            return (nHexstr);
+            return nHexstr;
         }
         /// <summary>
         /// 串口函数
