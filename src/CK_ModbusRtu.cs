@@ -318,7 +318,7 @@ namespace CK_ModbusRtu
         {
             bool ret = false;
             hexst = "";
-            string CApiString = "";
+            string randomHex = "";
             try
             {
                 // 17 bytes: seven header bytes, eight data bytes for four registers and two CRC
@@ -334,11 +334,11 @@ namespace CK_ModbusRtu
 
                 // Hexstr returns exactly 8 hex characters, which fills bytes 7 to 14 one digit per
                 // byte.
-                CApiString = Hexstr();
+                randomHex = Hexstr();
                
-                for (int i = 0; i < CApiString.Length; i++)
+                for (int i = 0; i < randomHex.Length; i++)
                 {
-                    Msg[7 + i] = Convert.ToByte(CApiString.Substring(i, 1), 16);
+                    Msg[7 + i] = Convert.ToByte(randomHex.Substring(i, 1), 16);
                     hexst += Msg[7+i].ToString("X2");
                 }
 
