@@ -575,11 +575,11 @@ namespace CK_ModbusRtu
             try
             {
                 int len = 0;
-                bool start = true;
+                bool reading = true;
                 byte[] b = new byte[1];
                 // Blocks until a 0x0A byte arrives; buff must be large enough for the whole line
                 // including that byte.
-                while (start)
+                while (reading)
                 {
                     int ret = com.Read(b, 0, 1);
                     if (ret > 0)
@@ -587,7 +587,7 @@ namespace CK_ModbusRtu
                         buff[len] = b[0];
                         len += ret;
                         // The terminating 0x0A is kept in buff and counted in the returned length.
-                        if (buff[len - 1] == 0x0a) start = false;
+                        if (buff[len - 1] == 0x0a) reading = false;
                     }
                 }
                 return len;
